@@ -169,6 +169,7 @@ namespace MideRio
 
         private void LoadUsers()
         {
+            dataGridView1.CurrentCell = null; // Mono: 편집 중인 셀이 있으면 다시 채운 행 일부가 그리드에 안 나온다
             dtUsers.Clear();
             try
             {
