@@ -87,6 +87,9 @@ namespace MideRio
             dataGridView1.CellValueChanged -= dataGridView1_CellValueChanged;
             dataGridView1.CellValueChanged += dataGridView1_CellValueChanged;
 
+            dataGridView1.ColumnHeaderMouseClick -= dataGridView1_ColumnHeaderMouseClick;
+            dataGridView1.ColumnHeaderMouseClick += dataGridView1_ColumnHeaderMouseClick;
+
             dataGridView1.CellBeginEdit -= dataGridView1_CellBeginEdit;
             dataGridView1.CellBeginEdit += dataGridView1_CellBeginEdit;
 
@@ -600,11 +603,17 @@ namespace MideRio
             }
         }
 
+        // 머리글 클릭 → 전체 체크 (Mono 는 머리글 클릭에 CellClick 을 보내지 않는다)
+        private void dataGridView1_ColumnHeaderMouseClick(object sender, DataGridViewCellMouseEventArgs e)
+        {
+            dataGridView1_CellClick(sender, new DataGridViewCellEventArgs(e.ColumnIndex, e.RowIndex));
+        }
+
         private void dataGridView1_CellValueChanged(object sender, DataGridViewCellEventArgs e)
         {
             if (e.RowIndex < 0) return;
 
-            DataRow row = dtUsers.Rows[e.RowIndex];
+            DataRow row = ((DataRowView)dataGridView1.Rows[e.RowIndex].DataBoundItem).Row;
 
             if (!(bool)row["isNew"])
             {
@@ -642,7 +651,7 @@ namespace MideRio
         {
             if (e.RowIndex < 0) return;
 
-            DataRow rowData = dtUsers.Rows[e.RowIndex];
+            DataRow rowData = ((DataRowView)dataGridView1.Rows[e.RowIndex].DataBoundItem).Row;
 
             bool isNew = (bool)rowData["isNew"];
             bool isModified = (bool)rowData["isModified"];

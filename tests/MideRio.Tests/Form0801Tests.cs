@@ -48,5 +48,41 @@ namespace MideRio.Tests
 
             Assert.Equal(new[] { "권한 오류", "오류" }, program.Boxes);
         }
+
+        [Fact]
+        public void 체크박스_머리글을_누르면_모든행을_체크하고_다시_누르면_해제한다()
+        {
+            Db.AddUser("t_1", "가", "A");
+
+            program.Run(new[] { "admin" }, form =>
+            {
+                DataGridView grid = Grid(form);
+                ClickHeader(grid, "chk");
+                Assert.All(grid.Rows.Cast<DataGridViewRow>(), r => Assert.Equal(true, r.Cells["chk"].Value));
+                ClickHeader(grid, "chk");
+                Assert.All(grid.Rows.Cast<DataGridViewRow>(), r => Assert.Equal(false, r.Cells["chk"].Value));
+            });
+        }
+
+        [Fact]
+        public void 정렬한_그리드에서_고친_사용자의_변경을_수정으로_저장한다()
+        {
+            Db.AddUser("t_a", "가", "Z");
+            Db.AddUser("t_b", "나", "A");
+            Db.AddUser("t_c", "다", "B");
+
+            program.Run(new[] { "admin" }, form =>
+            {
+                DataGridView grid = Grid(form);
+                ClickHeader(grid, "id");
+                Assert.Equal(Ids(grid).OrderBy(id => id, StringComparer.Ordinal), Ids(grid));
+                Type(Row(grid, "t_c").Cells["team"], "C");
+                Click(form, "수정");
+            });
+
+            Assert.Equal(new[] { "수정 확인", "완료" }, program.Boxes);
+            Assert.Equal("C", Db.Value("t_c", "team"));
+            Assert.Equal("A", Db.Value("t_b", "team"));
+        }
     }
 }
