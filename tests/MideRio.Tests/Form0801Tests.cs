@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using ClosedXML.Excel;
 using Xunit;
 using static MideRio.Tests.ProgramRun;
 
@@ -83,6 +85,127 @@ namespace MideRio.Tests
             Assert.Equal(new[] { "수정 확인", "완료" }, program.Boxes);
             Assert.Equal("C", Db.Value("t_c", "team"));
             Assert.Equal("A", Db.Value("t_b", "team"));
+        }
+
+        [Fact]
+        public void 추가한_행을_신규저장하면_해시한_비밀번호로_저장하고_다시_조회한다()
+        {
+            program.Run(new[] { "admin" }, form =>
+            {
+                DataGridView grid = Grid(form);
+                Click(form, "추가");
+                DataGridViewRow row = grid.Rows[0];
+                Assert.Equal("", row.Cells["id"].Value);
+                Type(row.Cells["id"], "t_new");
+                Type(row.Cells["pw"], "secret");
+                Type(row.Cells["name"], "신규");
+                Click(form, "신규저장");
+
+                Assert.Equal("*****", Row(grid, "t_new").Cells["pw"].Value);
+            });
+
+            Assert.Equal(new[] { "성공" }, program.Boxes);
+            Assert.Equal(Db.Hash("secret"), Db.Value("t_new", "pw"));
+            Assert.Equal("신규", Db.Value("t_new", "name"));
+            Assert.Equal("작업자", Db.Value("t_new", "level"));
+            Assert.Equal("사용", Db.Value("t_new", "isvalid"));
+        }
+
+        [Fact]
+        public void 비밀번호없는_신규행은_입력오류로_거부한다()
+        {
+            program.Run(new[] { "admin" }, form =>
+            {
+                Click(form, "추가");
+                Type(Grid(form).Rows[0].Cells["id"], "t_nopw");
+                Click(form, "신규저장");
+            });
+
+            Assert.Equal(new[] { "입력 오류" }, program.Boxes);
+            Assert.Null(Db.Value("t_nopw", "id"));
+        }
+
+        [Fact]
+        public void 수정은_새로_입력한_비밀번호만_해시하고_가려진_비밀번호는_그대로_둔다()
+        {
+            Db.AddUser("t_e", "옛이름", "A", password: "old");
+            Db.AddUser("t_k", "그대로", "A", password: "old");
+
+            program.Run(new[] { "admin" }, form =>
+            {
+                DataGridView grid = Grid(form);
+                Type(Row(grid, "t_e").Cells["name"], "새이름");
+                Type(Row(grid, "t_e").Cells["pw"], "newpw");
+                Type(Row(grid, "t_k").Cells["team"], "X");
+                Click(form, "수정");
+            });
+
+            Assert.Equal(new[] { "수정 확인", "완료" }, program.Boxes);
+            Assert.Equal("새이름", Db.Value("t_e", "name"));
+            Assert.Equal(Db.Hash("newpw"), Db.Value("t_e", "pw"));
+            Assert.Equal("X", Db.Value("t_k", "team"));
+            Assert.Equal(Db.Hash("old"), Db.Value("t_k", "pw"));
+        }
+
+        [Fact]
+        public void 삭제는_체크한_사용자만_지우고_체크가_없으면_알린다()
+        {
+            Db.AddUser("t_d1", "가", "A");
+            Db.AddUser("t_d2", "나", "A");
+            Db.AddUser("t_keep", "다", "A");
+
+            program.Run(new[] { "admin" }, form =>
+            {
+                DataGridView grid = Grid(form);
+                Row(grid, "t_d1").Cells["chk"].Value = true;
+                Row(grid, "t_d2").Cells["chk"].Value = true;
+                Click(form, "삭제");
+                Click(form, "삭제");
+            });
+
+            Assert.Equal(new[] { "삭제 확인", "성공", "알림" }, program.Boxes);
+            Assert.Null(Db.Value("t_d1", "id"));
+            Assert.Null(Db.Value("t_d2", "id"));
+            Assert.Equal("t_keep", Db.Value("t_keep", "id"));
+        }
+
+        [Fact]
+        public void 엑셀업로드는_새_사용자를_넣고_있는_사용자를_고치며_컬럼수가_다르면_거부한다()
+        {
+            Db.AddUser("t_x", "옛이름", "A");
+            string good = WriteExcel(8, new[] { "t_x", "pw1", "새이름", "B", "", "", "관리자", "사용" },
+                                        new[] { "t_y", "pw2", "새사람", "B", "y@mes", "010", "작업자", "사용" });
+            string bad = WriteExcel(7, new[] { "t_z", "pw3", "없음", "B", "", "", "작업자" });
+
+            program.Run(new[] { "admin" }, form =>
+            {
+                program.FileToOpen = good;
+                Click(form, "엑셀업로드");
+                program.FileToOpen = bad;
+                Click(form, "엑셀업로드");
+            });
+
+            Assert.Equal(new[] { "완료", "컬럼 수 불일치" }, program.Boxes);
+            Assert.Equal("새이름", Db.Value("t_x", "name"));
+            Assert.Equal("관리자", Db.Value("t_x", "level"));
+            Assert.Equal(Db.Hash("pw2"), Db.Value("t_y", "pw"));
+            Assert.Equal("y@mes", Db.Value("t_y", "email"));
+            Assert.Null(Db.Value("t_z", "id"));
+        }
+
+        private static string WriteExcel(int columns, params string[][] rows)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "t_users_" + columns + ".xlsx");
+            using (var workbook = new XLWorkbook())
+            {
+                var sheet = workbook.AddWorksheet("user");
+                string[] header = { "id", "pw", "name", "team", "email", "phone", "level", "isvalid" };
+                for (int c = 0; c < columns; c++) sheet.Cell(1, c + 1).Value = header[c];
+                for (int r = 0; r < rows.Length; r++)
+                    for (int c = 0; c < rows[r].Length; c++) sheet.Cell(r + 2, c + 1).Value = rows[r][c];
+                workbook.SaveAs(path);
+            }
+            return path;
         }
     }
 }
