@@ -181,6 +181,7 @@ namespace MideRio
                     conn.Open();
 
                     // ==================== 시스템 권한 체크 ====================
+                    button3.Enabled = button4.Enabled = button5.Enabled = button6.Enabled = false; // 확인 전까지 신규저장/수정/삭제/엑셀업로드 잠금
                     string currentId = Program.CurrentUserId ?? "";
 
                     if (string.IsNullOrEmpty(currentId))
@@ -201,6 +202,7 @@ namespace MideRio
                             return;
                         }
                     }
+                    button3.Enabled = button4.Enabled = button5.Enabled = button6.Enabled = true;
 
                     using (MySqlCommand cmd = new MySqlCommand(@"
                         SELECT id, pw, name, team, email, phone, level, isvalid,
@@ -265,7 +267,7 @@ namespace MideRio
             dtUsers.Rows.InsertAt(newRow, 0);
 
             // 새 행 강조 + ID 편집 가능하게
-            var newGridRow = dataGridView1.Rows[0];
+            var newGridRow = dataGridView1.Rows.Cast<DataGridViewRow>().First(r => ((DataRowView)r.DataBoundItem).Row == newRow);
             newGridRow.Cells["id"].ReadOnly = false;
             newGridRow.Cells["id"].Style.BackColor = Color.LightYellow;  // 강조
             newGridRow.Cells["chk"].Value = true;              // 자동 체크
@@ -307,6 +309,16 @@ namespace MideRio
                             return;
                         }
 
+                        using (MySqlCommand dupCmd = new MySqlCommand("SELECT COUNT(*) FROM user WHERE id = @id", conn))
+                        {
+                            dupCmd.Parameters.AddWithValue("@id", newId);
+                            if (Convert.ToInt32(dupCmd.ExecuteScalar()) > 0)
+                            {
+                                MessageBox.Show("이미 존재하는 ID입니다.\n문제 ID: " + newId, "입력 오류");
+                                return;
+                            }
+                        }
+
                         string hashedPw = HashPassword(newPw);
 
                         using (MySqlCommand cmd = new MySqlCommand(@"
@@ -331,6 +343,8 @@ namespace MideRio
                             cmd.Parameters.AddWithValue("@isvalid", row["isvalid"] ?? "사용");
                             cmd.ExecuteNonQuery();
                         }
+                        row["isNew"] = false; // 저장된 행은 다시 저장하지 않음
+                        row["isModified"] = false;
                     }
 
                     MessageBox.Show("신규 저장이 완료되었습니다.", "성공");
@@ -470,7 +484,7 @@ namespace MideRio
         {
             using (OpenFileDialog ofd = new OpenFileDialog())
             {
-                ofd.Filter = "Excel Files|*.xlsx;*.xls";
+                ofd.Filter = "Excel Files|*.xlsx";
                 ofd.Title = "엑셀 파일 선택";
 
                 if (ofd.ShowDialog() != DialogResult.OK) return;
@@ -534,10 +548,20 @@ namespace MideRio
                                 string team = excelRow.Cell(4).GetString().Trim();
                                 string email = excelRow.Cell(5).GetString().Trim();
                                 string phone = excelRow.Cell(6).GetString().Trim();
-                                string level = excelRow.Cell(7).GetString().Trim() ?? "작업자";
-                                string valid = excelRow.Cell(8).GetString().Trim() ?? "사용";
+                                string level = excelRow.Cell(7).GetString().Trim();
+                                string valid = excelRow.Cell(8).GetString().Trim();
+                                if (level == "") level = "작업자";
+                                if (valid == "") valid = "사용";
 
                                 string hashedPw = HashPassword(pw);
+                                if (hashedPw == "") // 비밀번호 칸이 비어 있으면 기존 비밀번호 유지
+                                {
+                                    using (MySqlCommand pwCmd = new MySqlCommand("SELECT pw FROM user WHERE id = @id", conn))
+                                    {
+                                        pwCmd.Parameters.AddWithValue("@id", id);
+                                        hashedPw = pwCmd.ExecuteScalar() as string ?? "";
+                                    }
+                                }
 
                                 using (MySqlCommand cmd = new MySqlCommand(@"
                                     INSERT INTO user (id, pw, name, team, email, phone, level, isvalid, createtime)

@@ -45,10 +45,18 @@ namespace MideRio.Tests
         {
             Db.AddUser("t_worker", "작업", "A", "작업자");
 
-            program.Run(new[] { "t_worker" }, form => Assert.Equal(0, Grid(form).Rows.Count));
+            program.Run(new[] { "t_worker" }, form =>
+            {
+                Assert.Equal(0, Grid(form).Rows.Count);
+                Click(form, "추가");
+                Type(Grid(form).Rows[0].Cells["id"], "t_sneak");
+                Type(Grid(form).Rows[0].Cells["pw"], "pw");
+                Click(form, "신규저장");
+            });
             program.Run(new string[0], form => Assert.Equal(0, Grid(form).Rows.Count));
 
             Assert.Equal(new[] { "권한 오류", "오류" }, program.Boxes);
+            Assert.Null(Db.Value("t_sneak", "id"));
         }
 
         [Fact]
@@ -80,6 +88,10 @@ namespace MideRio.Tests
                 Assert.Equal(Ids(grid).OrderBy(id => id, StringComparer.Ordinal), Ids(grid));
                 Type(Row(grid, "t_c").Cells["team"], "C");
                 Click(form, "수정");
+                ClickHeader(grid, "id");
+                Click(form, "추가");
+                Assert.Equal("", grid.CurrentRow.Cells["id"].Value);
+                Assert.Equal(new[] { "" }, Ids(grid).Where((id, i) => Equals(grid.Rows[i].Cells["chk"].Value, true)));
             });
 
             Assert.Equal(new[] { "수정 확인", "완료" }, program.Boxes);
@@ -112,17 +124,32 @@ namespace MideRio.Tests
         }
 
         [Fact]
-        public void 비밀번호없는_신규행은_입력오류로_거부한다()
+        public void 신규저장은_비밀번호가_없거나_이미_있는_ID면_거부하고_고친_뒤에는_남은_행만_저장한다()
         {
+            Db.AddUser("t_old", "옛사람", "A", password: "old");
+
             program.Run(new[] { "admin" }, form =>
             {
+                DataGridView grid = Grid(form);
                 Click(form, "추가");
-                Type(Grid(form).Rows[0].Cells["id"], "t_nopw");
+                Type(grid.Rows[0].Cells["id"], "t_nopw");
+                Click(form, "신규저장");
+                Type(grid.Rows[0].Cells["id"], "t_old");
+                Type(grid.Rows[0].Cells["pw"], "new");
+                Click(form, "추가");
+                Type(grid.Rows[0].Cells["id"], "t_p1");
+                Type(grid.Rows[0].Cells["pw"], "p1");
+                Click(form, "신규저장");
+                Type(grid.Rows[1].Cells["id"], "t_p2");
                 Click(form, "신규저장");
             });
 
-            Assert.Equal(new[] { "입력 오류" }, program.Boxes);
+            Assert.Equal(new[] { "입력 오류", "입력 오류", "성공" }, program.Boxes);
             Assert.Null(Db.Value("t_nopw", "id"));
+            Assert.Equal(Db.Hash("old"), Db.Value("t_old", "pw"));
+            Assert.Equal("옛사람", Db.Value("t_old", "name"));
+            Assert.Equal(Db.Hash("p1"), Db.Value("t_p1", "pw"));
+            Assert.Equal(Db.Hash("new"), Db.Value("t_p2", "pw"));
         }
 
         [Fact]
@@ -173,8 +200,10 @@ namespace MideRio.Tests
         public void 엑셀업로드는_새_사용자를_넣고_있는_사용자를_고치며_컬럼수가_다르면_거부한다()
         {
             Db.AddUser("t_x", "옛이름", "A");
+            Db.AddUser("t_w", "옛이름", "A", password: "keep");
             string good = WriteExcel(8, new[] { "t_x", "pw1", "새이름", "B", "", "", "관리자", "사용" },
-                                        new[] { "t_y", "pw2", "새사람", "B", "y@mes", "010", "작업자", "사용" });
+                                        new[] { "t_y", "pw2", "새사람", "B", "y@mes", "010", "작업자", "사용" },
+                                        new[] { "t_w", "", "새이름", "B", "", "", "작업자", "사용" });
             string bad = WriteExcel(7, new[] { "t_z", "pw3", "없음", "B", "", "", "작업자" });
 
             program.Run(new[] { "admin" }, form =>
@@ -190,6 +219,8 @@ namespace MideRio.Tests
             Assert.Equal("관리자", Db.Value("t_x", "level"));
             Assert.Equal(Db.Hash("pw2"), Db.Value("t_y", "pw"));
             Assert.Equal("y@mes", Db.Value("t_y", "email"));
+            Assert.Equal("새이름", Db.Value("t_w", "name"));
+            Assert.Equal(Db.Hash("keep"), Db.Value("t_w", "pw"));
             Assert.Null(Db.Value("t_z", "id"));
         }
 
