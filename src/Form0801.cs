@@ -233,9 +233,9 @@ namespace MideRio
                         }
                     }
 
-                        dataGridView1.Refresh();
-                    }
+                    dataGridView1.Refresh();
                 }
+            }
             catch (Exception ex)
             {
                 MessageBox.Show("조회 중 오류\n" + ex.Message, "DB 오류");
